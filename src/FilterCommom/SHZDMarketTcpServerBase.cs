@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Concurrent;
+using CommonClassLib;
+using HPSocketCS;
+
+namespace FilterCommom
+{
+    /// <summary>
+    /// A connection accepted by SHZDMarketTcpServerBase.
+    /// </summary>
+    public class ShZdServerClient
+    {
+        public IntPtr ConnId { get; set; }
+        public string IpAddress { get; set; }
+        public ushort Port { get; set; }
+    }
+
+    /// <summary>
+    /// TCP server of the relay: keeps one ShZdServerClient a connection, splits each connection's
+    /// bytes on the terminator into whole messages for doReceivedOneData, and raises OnClose when
+    /// a client goes, whoever closed it.
+    /// </summary>
+    public class SHZDMarketTcpServerBase
+    {
+        public string listenIp;
+        public int listenPort;
+        protected bool isLog;
+        private readonly byte terminator;
+        private readonly TcpServer server = new TcpServer();
+        private readonly ConcurrentDictionary<IntPtr, ShZdServerClient> clients = new ConcurrentDictionary<IntPtr, ShZdServerClient>();
+        private readonly ConcurrentDictionary<IntPtr, MessageBuffer> buffers = new ConcurrentDictionary<IntPtr, MessageBuffer>();
+
+        public SHZDMarketTcpServerBase(string ip, int port, bool isLog, byte terminator)
+        {
+            listenIp = ip;
+            listenPort = port;
+            this.isLog = isLog;
+            this.terminator = terminator;
+            server.OnAccept += OnAccept;
+            server.OnReceive += OnReceive;
+            server.OnClose += OnClose;
+            server.OnError += OnError;
+        }
+
+        public bool Start()
+        {
+            return server.Start(listenIp, (ushort)listenPort);
+        }
+
+        public bool ShutDown()
+        {
+            return server.Stop();
+        }
+
+        public virtual bool SendData(string data, ShZdServerClient client)
+        {
+            byte[] framed = MessageBuffer.Frame(data, terminator);
+            return server.Send(client.ConnId, framed, framed.Length);
+        }
+
+        public bool CloseOneClientConnect(ShZdServerClient client)
+        {
+            return server.Disconnect(client.ConnId);
+        }
+
+        public virtual HandleResult OnAccept(IntPtr connId, IntPtr pClient)
+        {
+            string address;
+            ushort port;
+            server.GetRemoteAddress(connId, out address, out port);
+            buffers[connId] = new MessageBuffer(terminator);
+            clients[connId] = new ShZdServerClient { ConnId = connId, IpAddress = address, Port = port };
+            return HandleResult.Ok;
+        }
+
+        public virtual HandleResult OnClose(IntPtr connId)
+        {
+            clients.TryRemove(connId, out ShZdServerClient client);
+            buffers.TryRemove(connId, out MessageBuffer buffer);
+            return HandleResult.Ok;
+        }
+
+        public virtual HandleResult OnError(IntPtr connId, SocketOperation enOperation, int errorCode)
+        {
+            return HandleResult.Ok;
+        }
+
+        public virtual void doReceivedOneData(ShZdServerClient client, string data)
+        {
+        }
+
+        private HandleResult OnReceive(IntPtr connId, byte[] data)
+        {
+            if (!clients.TryGetValue(connId, out ShZdServerClient client) || !buffers.TryGetValue(connId, out MessageBuffer buffer))
+                return HandleResult.Ignore;
+            foreach (string one in buffer.Append(data))
+                doReceivedOneData(client, one);
+            return HandleResult.Ok;
+        }
+    }
+}

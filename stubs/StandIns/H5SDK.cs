@@ -17,7 +17,7 @@ namespace Hundsun.H5.SDK
 {
     public static class H5SDK
     {
-        public enum ErrorCode { Success = 0, ConnectionClosed = 1, SendFailed = 2, ReceiveFailed = 3 }
+        public enum ErrorCode { ConnectionClosed = 1, SendFailed = 2, ReceiveFailed = 3 }
 
         /// <summary>
         /// The app key, token and the other arguments serve a sign-in that is not rebuilt here.
@@ -266,21 +266,21 @@ namespace Hundsun.H5.SDK
         {
             new Thread(() =>
             {
-                List<Task<Tuple<int, int, VelocimetryErrorNo>>> probes = endpoints.Select(e => Task.Run(() => Probe(e, timeLimitMs))).ToList();
+                List<Task<(int Delay, int Load, VelocimetryErrorNo? Error)>> probes = endpoints.Select(e => Task.Run(() => Probe(e, timeLimitMs))).ToList();
                 for (int i = 0; i < endpoints.Count; i++)
                 {
-                    Tuple<int, int, VelocimetryErrorNo> result = probes[i].Result;
-                    if (result.Item3 == 0)
-                        OnSucceedEvent?.Invoke(endpoints[i], result.Item1, result.Item2);
+                    (int Delay, int Load, VelocimetryErrorNo? Error) result = probes[i].Result;
+                    if (result.Error == null)
+                        OnSucceedEvent?.Invoke(endpoints[i], result.Delay, result.Load);
                     else
-                        OnFailEvent?.Invoke(endpoints[i], result.Item3);
+                        OnFailEvent?.Invoke(endpoints[i], result.Error.Value);
                 }
                 OnCompleteEvent?.Invoke();
             }) { IsBackground = true }.Start();
             return 0;
         }
 
-        private static Tuple<int, int, VelocimetryErrorNo> Probe(Endpoint endpoint, int timeLimitMs)
+        private static (int Delay, int Load, VelocimetryErrorNo? Error) Probe(Endpoint endpoint, int timeLimitMs)
         {
             Stopwatch watch = Stopwatch.StartNew();
             using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient())
@@ -288,17 +288,17 @@ namespace Hundsun.H5.SDK
                 try
                 {
                     if (!client.ConnectAsync(endpoint.IP, endpoint.Port).Wait(timeLimitMs))
-                        return Tuple.Create(0, 0, VelocimetryErrorNo.Timeout);
+                        return (0, 0, VelocimetryErrorNo.Timeout);
                     Message.Writer(client.GetStream()).WriteLine(new Message { FunctionID = Message.Probe }.ToLine());
                     Task<string> answer = Message.Reader(client.GetStream()).ReadLineAsync();
                     if (!answer.Wait(Math.Max(0, timeLimitMs - (int)watch.ElapsedMilliseconds)) || answer.Result == null)
-                        return Tuple.Create(0, 0, VelocimetryErrorNo.Timeout);
+                        return (0, 0, VelocimetryErrorNo.Timeout);
                     int load = (int)Message.FromLine(answer.Result).GetItem(1).GetInt32(0);
-                    return Tuple.Create((int)watch.ElapsedMilliseconds, load, (VelocimetryErrorNo)0);
+                    return ((int)watch.ElapsedMilliseconds, load, null);
                 }
                 catch (Exception ex) when (ex is AggregateException || ex is SocketException || ex is IOException)
                 {
-                    return Tuple.Create(0, 0, VelocimetryErrorNo.ConnectFailed);
+                    return (0, 0, VelocimetryErrorNo.ConnectFailed);
                 }
             }
         }

@@ -63,19 +63,7 @@ namespace HPSocketCS
 
         public bool Send(IntPtr connId, byte[] data, int length)
         {
-            if (!connections.TryGetValue(connId, out Socket socket)) return false;
-            try
-            {
-                lock (socket)
-                {
-                    socket.Send(data, 0, length, SocketFlags.None);
-                }
-                return true;
-            }
-            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
-            {
-                return false;
-            }
+            return connections.TryGetValue(connId, out Socket socket) && SendAll(socket, data, length);
         }
 
         public bool Disconnect(IntPtr connId)
@@ -136,6 +124,25 @@ namespace HPSocketCS
             Disconnect(connId);
         }
 
+        /// <summary>
+        /// One sender at a time a socket, so that messages sent from several threads never mix.
+        /// </summary>
+        internal static bool SendAll(Socket socket, byte[] data, int length)
+        {
+            try
+            {
+                lock (socket)
+                {
+                    socket.Send(data, 0, length, SocketFlags.None);
+                }
+                return true;
+            }
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+            {
+                return false;
+            }
+        }
+
         internal static void Close(Socket socket)
         {
             try
@@ -186,19 +193,7 @@ namespace HPSocketCS
             {
                 socket = current;
             }
-            if (socket == null || !socket.Connected) return false;
-            try
-            {
-                lock (socket)
-                {
-                    socket.Send(data, 0, length, SocketFlags.None);
-                }
-                return true;
-            }
-            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
-            {
-                return false;
-            }
+            return socket != null && socket.Connected && TcpServer.SendAll(socket, data, length);
         }
 
         private void Run(Socket socket, string address, ushort port)

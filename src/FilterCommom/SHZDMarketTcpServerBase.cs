@@ -27,8 +27,7 @@ namespace FilterCommom
         protected bool isLog;
         private readonly byte terminator;
         private readonly TcpServer server = new TcpServer();
-        private readonly ConcurrentDictionary<IntPtr, ShZdServerClient> clients = new ConcurrentDictionary<IntPtr, ShZdServerClient>();
-        private readonly ConcurrentDictionary<IntPtr, MessageBuffer> buffers = new ConcurrentDictionary<IntPtr, MessageBuffer>();
+        private readonly ConcurrentDictionary<IntPtr, (ShZdServerClient Client, MessageBuffer Buffer)> clients = new ConcurrentDictionary<IntPtr, (ShZdServerClient, MessageBuffer)>();
 
         public SHZDMarketTcpServerBase(string ip, int port, bool isLog, byte terminator)
         {
@@ -68,15 +67,13 @@ namespace FilterCommom
             string address;
             ushort port;
             server.GetRemoteAddress(connId, out address, out port);
-            buffers[connId] = new MessageBuffer(terminator);
-            clients[connId] = new ShZdServerClient { ConnId = connId, IpAddress = address, Port = port };
+            clients[connId] = (new ShZdServerClient { ConnId = connId, IpAddress = address, Port = port }, new MessageBuffer(terminator));
             return HandleResult.Ok;
         }
 
         public virtual HandleResult OnClose(IntPtr connId)
         {
-            clients.TryRemove(connId, out ShZdServerClient client);
-            buffers.TryRemove(connId, out MessageBuffer buffer);
+            clients.TryRemove(connId, out _);
             return HandleResult.Ok;
         }
 
@@ -91,10 +88,10 @@ namespace FilterCommom
 
         private HandleResult OnReceive(IntPtr connId, byte[] data)
         {
-            if (!clients.TryGetValue(connId, out ShZdServerClient client) || !buffers.TryGetValue(connId, out MessageBuffer buffer))
+            if (!clients.TryGetValue(connId, out (ShZdServerClient Client, MessageBuffer Buffer) connection))
                 return HandleResult.Ignore;
-            foreach (string one in buffer.Append(data))
-                doReceivedOneData(client, one);
+            foreach (string one in connection.Buffer.Append(data))
+                doReceivedOneData(connection.Client, one);
             return HandleResult.Ok;
         }
     }

@@ -278,13 +278,17 @@ namespace UFXQuoteLib
         {
             if (obj.code == "LOGIN")
             {
-                // A login counts as successful only when errorCode is exactly the string "0". On
-                // any other value IsLogin is left as it was, and the result reported is that
-                // value.
+                // A login counts as successful only when errorCode is exactly the string "0". Any
+                // other value logs the client out, so queries stop under the old account.
                 if (obj.errorCode == "0")
                 {
                     LoginUser = obj.accountNo;
                     IsLogin = true;
+                }
+                else
+                {
+                    IsLogin = false;
+                    LoginUser = string.Empty;
                 }
                 // The login result event is raised for both success and failure, carrying the
                 // current IsLogin and a short message.

@@ -481,13 +481,13 @@ namespace UFXQuoteLib.Server
                                 marketInfo.filledNum = filledNum;
                             }
                             // Broadcasting runs on the thread pool so the SDK callback thread is
-                            // not blocked by client sends. MyToString runs later, on the pool
-                            // thread, so it serializes the shared object as it is at that moment.
+                            // not blocked by client sends. The quote is serialized here, before
+                            // the next update can change the shared object.
+                            NetInfo info = new NetInfo();
+                            info.code = "QUOTE";
+                            info.infoT = marketInfo.MyToString();
                             ThreadPool.QueueUserWorkItem(o =>
                             {
-                                NetInfo info = new NetInfo();
-                                info.code = "QUOTE";
-                                info.infoT = marketInfo.MyToString();
                                 SendToALL(info);
                             });
                         }//for

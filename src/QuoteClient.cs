@@ -64,32 +64,32 @@ namespace UFXQuoteLib
         {
             add
             {
-                Action<bool, string> action2, action = this.connected;
+                Action<bool, string> snapshot, current = this.connected;
                 do
                 {
-                    action2 = action;
-                    Action<bool, string> value2 = (Action<bool, string>)(Action<bool, string>)System.Delegate.Combine((System.Delegate)action2, (System.Delegate)value);
+                    snapshot = current;
+                    Action<bool, string> updated = (Action<bool, string>)System.Delegate.Combine(snapshot, value);
 
 					// The add and remove accessors all use this pattern. Combine builds a new
 					// delegate list from a snapshot, and CompareExchange stores it only if the
 					// field still holds that snapshot. If another thread changed the field in
 					// between, the loop retries with the newer value, so concurrent subscriptions
 					// are never lost and no lock is taken.
-					action = System.Threading.Interlocked.CompareExchange<Action<bool, string>>(ref this.connected, value2, action2);
+					current = System.Threading.Interlocked.CompareExchange<Action<bool, string>>(ref this.connected, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
             remove
             {
-				Action<bool, string> action2, action = this.connected;
+				Action<bool, string> snapshot, current = this.connected;
                 do
                 {
-                    action2 = action;
-                    Action<bool, string> value2 = (Action<bool, string>)(Action<bool, string>)System.Delegate.Remove((System.Delegate)action2, (System.Delegate)value);
+                    snapshot = current;
+                    Action<bool, string> updated = (Action<bool, string>)System.Delegate.Remove(snapshot, value);
 
-					action = System.Threading.Interlocked.CompareExchange<Action<bool, string>>(ref this.connected, value2, action2);
+					current = System.Threading.Interlocked.CompareExchange<Action<bool, string>>(ref this.connected, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
         }
 
@@ -99,26 +99,26 @@ namespace UFXQuoteLib
         {
             add
             {
-                Action<bool, string> action2, action = this.loginResultArrived;
+                Action<bool, string> snapshot, current = this.loginResultArrived;
                 do
                 {
-                    action2 = action;
-                    Action<bool, string> value2 = (Action<bool, string>)System.Delegate.Combine((System.Delegate)action2, (System.Delegate)value);
-					action = System.Threading.Interlocked.CompareExchange<Action<bool, string>>(ref this.loginResultArrived, value2, action2);
+                    snapshot = current;
+                    Action<bool, string> updated = (Action<bool, string>)System.Delegate.Combine(snapshot, value);
+					current = System.Threading.Interlocked.CompareExchange<Action<bool, string>>(ref this.loginResultArrived, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
             remove
             {
-                Action<bool, string> action2, action = this.loginResultArrived;
+                Action<bool, string> snapshot, current = this.loginResultArrived;
                 do
                 {
-                    action2 = action;
-                    Action<bool, string> value2 = (Action<bool, string>)(Action<bool, string>)System.Delegate.Remove((System.Delegate)action2, (System.Delegate)value);
+                    snapshot = current;
+                    Action<bool, string> updated = (Action<bool, string>)System.Delegate.Remove(snapshot, value);
 
-					action = System.Threading.Interlocked.CompareExchange<Action<bool, string>>(ref this.loginResultArrived, value2, action2);
+					current = System.Threading.Interlocked.CompareExchange<Action<bool, string>>(ref this.loginResultArrived, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
 
         }
@@ -129,27 +129,27 @@ namespace UFXQuoteLib
         {
             add
             {
-                Action<CommonClassLib.NetInfo> action2, action = this.queryExchangesArrived;
+                Action<CommonClassLib.NetInfo> snapshot, current = this.queryExchangesArrived;
                 do
                 {
-                    action2 = action;
-                    Action<CommonClassLib.NetInfo> value2 = (Action<CommonClassLib.NetInfo>)(Action<CommonClassLib.NetInfo>)System.Delegate.Combine((System.Delegate)action2, (System.Delegate)value);
+                    snapshot = current;
+                    Action<CommonClassLib.NetInfo> updated = (Action<CommonClassLib.NetInfo>)System.Delegate.Combine(snapshot, value);
 
-					action = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryExchangesArrived, value2, action2);
+					current = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryExchangesArrived, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
             remove
             {
-                Action<CommonClassLib.NetInfo> action2, action = this.queryExchangesArrived;
+                Action<CommonClassLib.NetInfo> snapshot, current = this.queryExchangesArrived;
                 do
                 {
-                    action2 = action;
-                    Action<CommonClassLib.NetInfo> value2 = (Action<CommonClassLib.NetInfo>)(Action<CommonClassLib.NetInfo>)System.Delegate.Remove((System.Delegate)action2, (System.Delegate)value);
+                    snapshot = current;
+                    Action<CommonClassLib.NetInfo> updated = (Action<CommonClassLib.NetInfo>)System.Delegate.Remove(snapshot, value);
 
-					action = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryExchangesArrived, value2, action2);
+					current = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryExchangesArrived, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
 
         }
@@ -160,25 +160,25 @@ namespace UFXQuoteLib
         {
             add
             {
-                Action<CommonClassLib.NetInfo> action2, action = this.queryStocksArrived;
+                Action<CommonClassLib.NetInfo> snapshot, current = this.queryStocksArrived;
                 do
                 {
-                    action2 = action;
-                    Action<CommonClassLib.NetInfo> value2 = (Action<CommonClassLib.NetInfo>)(Action<CommonClassLib.NetInfo>)System.Delegate.Combine((System.Delegate)action2, (System.Delegate)value);
-					action = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryStocksArrived, value2, action2);
+                    snapshot = current;
+                    Action<CommonClassLib.NetInfo> updated = (Action<CommonClassLib.NetInfo>)System.Delegate.Combine(snapshot, value);
+					current = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryStocksArrived, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
             remove
             {
-                Action<CommonClassLib.NetInfo> action2, action = this.queryStocksArrived;
+                Action<CommonClassLib.NetInfo> snapshot, current = this.queryStocksArrived;
                 do
                 {
-                    action2 = action;
-                    Action<CommonClassLib.NetInfo> value2 = (Action<CommonClassLib.NetInfo>)(Action<CommonClassLib.NetInfo>)System.Delegate.Remove((System.Delegate)action2, (System.Delegate)value);
-					action = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryStocksArrived, value2, action2);
+                    snapshot = current;
+                    Action<CommonClassLib.NetInfo> updated = (Action<CommonClassLib.NetInfo>)System.Delegate.Remove(snapshot, value);
+					current = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryStocksArrived, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
 
         }
@@ -189,25 +189,25 @@ namespace UFXQuoteLib
         {
             add
             {
-                Action<CommonClassLib.NetInfo> action2, action = this.quoteArrived;
+                Action<CommonClassLib.NetInfo> snapshot, current = this.quoteArrived;
                 do
                 {
-                    action2 = action;
-                    Action<CommonClassLib.NetInfo> value2 = (Action<CommonClassLib.NetInfo>)(Action<CommonClassLib.NetInfo>)System.Delegate.Combine((System.Delegate)action2, (System.Delegate)value);
-					action = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.quoteArrived, value2, action2);
+                    snapshot = current;
+                    Action<CommonClassLib.NetInfo> updated = (Action<CommonClassLib.NetInfo>)System.Delegate.Combine(snapshot, value);
+					current = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.quoteArrived, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
             remove
             {
-                Action<CommonClassLib.NetInfo> action2, action = this.quoteArrived;
+                Action<CommonClassLib.NetInfo> snapshot, current = this.quoteArrived;
                 do
                 {
-                    action2 = action;
-                    Action<CommonClassLib.NetInfo> value2 = (Action<CommonClassLib.NetInfo>)(Action<CommonClassLib.NetInfo>)System.Delegate.Remove((System.Delegate)action2, (System.Delegate)value);
-					action = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.quoteArrived, value2, action2);
+                    snapshot = current;
+                    Action<CommonClassLib.NetInfo> updated = (Action<CommonClassLib.NetInfo>)System.Delegate.Remove(snapshot, value);
+					current = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.quoteArrived, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
 
         }
@@ -218,25 +218,25 @@ namespace UFXQuoteLib
         {
             add
             {
-                Action<CommonClassLib.NetInfo> action2, action = this.queryQuoteArrived;
+                Action<CommonClassLib.NetInfo> snapshot, current = this.queryQuoteArrived;
                 do
                 {
-                    action2 = action;
-                    Action<CommonClassLib.NetInfo> value2 = (Action<CommonClassLib.NetInfo>)(Action<CommonClassLib.NetInfo>)System.Delegate.Combine((System.Delegate)action2, (System.Delegate)value);
-					action = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryQuoteArrived, value2, action2);
+                    snapshot = current;
+                    Action<CommonClassLib.NetInfo> updated = (Action<CommonClassLib.NetInfo>)System.Delegate.Combine(snapshot, value);
+					current = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryQuoteArrived, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
             remove
             {
-                Action<CommonClassLib.NetInfo> action2, action = this.queryQuoteArrived;
+                Action<CommonClassLib.NetInfo> snapshot, current = this.queryQuoteArrived;
                 do
                 {
-                    action2 = action;
-                    Action<CommonClassLib.NetInfo> value2 = (Action<CommonClassLib.NetInfo>)(Action<CommonClassLib.NetInfo>)System.Delegate.Remove((System.Delegate)action2, (System.Delegate)value);
-					action = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryQuoteArrived, value2, action2);
+                    snapshot = current;
+                    Action<CommonClassLib.NetInfo> updated = (Action<CommonClassLib.NetInfo>)System.Delegate.Remove(snapshot, value);
+					current = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.queryQuoteArrived, updated, snapshot);
 				}
-				while ((object)action != (object)action2);
+				while ((object)current != (object)snapshot);
             }
         }
 
@@ -416,25 +416,25 @@ namespace UFXQuoteLib
             {
                 add
                 {
-                    Action<CommonClassLib.NetInfo> action2, action = this.receiveMessage;
+                    Action<CommonClassLib.NetInfo> snapshot, current = this.receiveMessage;
                     do
                     {
-                        action2 = action;
-                        Action<CommonClassLib.NetInfo> value2 = (Action<CommonClassLib.NetInfo>)System.Delegate.Combine((System.Delegate)action2, (System.Delegate)value);
-						action = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.receiveMessage, value2, action2);
+                        snapshot = current;
+                        Action<CommonClassLib.NetInfo> updated = (Action<CommonClassLib.NetInfo>)System.Delegate.Combine(snapshot, value);
+						current = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.receiveMessage, updated, snapshot);
 					}
-					while ((object)action != (object)action2);
+					while ((object)current != (object)snapshot);
                 }
                 remove
                 {
-                    Action<CommonClassLib.NetInfo> action2, action = this.receiveMessage;
+                    Action<CommonClassLib.NetInfo> snapshot, current = this.receiveMessage;
                     do
                     {
-                        action2 = action;
-                        Action<CommonClassLib.NetInfo> value2 = (Action<CommonClassLib.NetInfo>)System.Delegate.Remove((System.Delegate)action2, (System.Delegate)value);
-						action = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.receiveMessage, value2, action2);
+                        snapshot = current;
+                        Action<CommonClassLib.NetInfo> updated = (Action<CommonClassLib.NetInfo>)System.Delegate.Remove(snapshot, value);
+						current = System.Threading.Interlocked.CompareExchange<Action<CommonClassLib.NetInfo>>(ref this.receiveMessage, updated, snapshot);
 					}
-					while ((object)action != (object)action2);
+					while ((object)current != (object)snapshot);
                 }
             }
 
@@ -448,26 +448,26 @@ namespace UFXQuoteLib
                 add
                 {
 
-                    EventHandler action2, action = this.netBroken;
+                    EventHandler snapshot, current = this.netBroken;
                     do
                     {
-                        action2 = action;
-                        EventHandler value2 = (EventHandler)System.Delegate.Combine((System.Delegate)action2, (System.Delegate)value);
-						action = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.netBroken, value2, action2);
+                        snapshot = current;
+                        EventHandler updated = (EventHandler)System.Delegate.Combine(snapshot, value);
+						current = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.netBroken, updated, snapshot);
 					}
-					while ((object)action != (object)action2);
+					while ((object)current != (object)snapshot);
                 }
                 remove
                 {
-                    EventHandler action2, action = this.netBroken;
+                    EventHandler snapshot, current = this.netBroken;
                     do
                     {
-                        action2 = action;
-                        EventHandler value2 = (EventHandler)(EventHandler)System.Delegate.Remove((System.Delegate)action2, (System.Delegate)value);
+                        snapshot = current;
+                        EventHandler updated = (EventHandler)System.Delegate.Remove(snapshot, value);
 
-						action = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.netBroken, value2, action2);
+						current = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.netBroken, updated, snapshot);
 					}
-					while ((object)action != (object)action2);
+					while ((object)current != (object)snapshot);
                 }
             }
 
@@ -480,27 +480,27 @@ namespace UFXQuoteLib
             {
                 add
                 {
-                    EventHandler action2, action = this.connected;
+                    EventHandler snapshot, current = this.connected;
                     do
                     {
-                        action2 = action;
-                        EventHandler value2 = (EventHandler)System.Delegate.Combine((System.Delegate)action2, (System.Delegate)value);
+                        snapshot = current;
+                        EventHandler updated = (EventHandler)System.Delegate.Combine(snapshot, value);
 
-						action = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.connected, value2, action2);
+						current = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.connected, updated, snapshot);
 					}
-					while ((object)action != (object)action2);
+					while ((object)current != (object)snapshot);
                 }
                 remove
                 {
-                    EventHandler action2, action = this.connected;
+                    EventHandler snapshot, current = this.connected;
                     do
                     {
-                        action2 = action;
-                        EventHandler value2 = (EventHandler)System.Delegate.Remove((System.Delegate)action2, (System.Delegate)value);
+                        snapshot = current;
+                        EventHandler updated = (EventHandler)System.Delegate.Remove(snapshot, value);
 
-						action = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.connected, value2, action2);
+						current = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.connected, updated, snapshot);
 					}
-					while ((object)action != (object)action2);
+					while ((object)current != (object)snapshot);
                 }
             }
 
@@ -560,7 +560,7 @@ namespace UFXQuoteLib
             {
                 CommonClassLib.Log.LogManagement.Log("news", "receive obj. length:" + obj.Length.ToString());
                 CommonClassLib.NetInfo objReceive = new CommonClassLib.NetInfo();
-                ((CommonClassLib.NetParent)objReceive).MyReadString(obj);
+                objReceive.MyReadString(obj);
                 receiveMessage(objReceive);
             }
 

@@ -226,11 +226,11 @@ namespace UFXQuoteLib.Server
                         }
                         break;
                     case 2002:
-                        IGroup marketsGroup1 = body.GetGroup(30065);
-                        Int32 mnum1 = marketsGroup1.RecordCount;
-                        for (int i = 0; i < mnum1; i++)
+                        IGroup marketTypesGroup = body.GetGroup(30065);
+                        Int32 mtnum = marketTypesGroup.RecordCount;
+                        for (int i = 0; i < mtnum; i++)
                         {
-                            IRecord record = marketsGroup1.GetRecord(i);
+                            IRecord record = marketTypesGroup.GetRecord(i);
                             String market = record.GetItem(20018).GetString(0);
                             // The trading day arrives as an integer and is parsed via its decimal
                             // text in yyyyMMdd form. A value that does not fit that form makes
@@ -291,11 +291,11 @@ namespace UFXQuoteLib.Server
                     // This is the push path for subscribed quotes. Each record updates the shared
                     // cached MarketInfo in place and then broadcasts it.
                     case 3001:
-                        IGroup marketsGroup3 = body.GetGroup(20030);
-                        size = marketsGroup3.RecordCount;
+                        IGroup quotesGroup = body.GetGroup(20030);
+                        size = quotesGroup.RecordCount;
                         for (int i = 0; i < size; i++)
                         {                            
-                            IRecord record = marketsGroup3.GetRecord(i);
+                            IRecord record = quotesGroup.GetRecord(i);
                             String secCode = record.GetItem(48).GetString(0);
                             String marketCode = record.GetItem(167).GetString(0);
                             // Prices use a fixed divisor of 1000 and ignore the per-type scales
@@ -341,13 +341,13 @@ namespace UFXQuoteLib.Server
                             // Bid levels are read by index 0 to 4. A missing group or level leaves
                             // that price and size at 0, so a client sees 0 rather than an absent
                             // field.
-                            IGroup qsIdxGroup = record.GetGroup(10068);
-                            if (qsIdxGroup != null)
+                            IGroup buyGroup = record.GetGroup(10068);
+                            if (buyGroup != null)
                             {
                                 //第一档
-                                if (qsIdxGroup.GetRecord(0) != null)
+                                if (buyGroup.GetRecord(0) != null)
                                 {
-                                    IRecord record1 = qsIdxGroup.GetRecord(0);
+                                    IRecord record1 = buyGroup.GetRecord(0);
                                     buyPrice = record1.GetItem(20067).GetDouble(0) / priceScale;
                                     // Sizes are divided by 100 and rounded with Math.Round's
                                     // default round-half-to-even. For example, 1250 gives 12, 1350
@@ -355,30 +355,30 @@ namespace UFXQuoteLib.Server
                                     buyNumber = Math.Round(record1.GetItem(39).GetDouble(0) / 100d);
                                 }//if
                                 //第二档
-                                if (qsIdxGroup.GetRecord(1) != null)
+                                if (buyGroup.GetRecord(1) != null)
                                 {
-                                    IRecord record1 = qsIdxGroup.GetRecord(1);
+                                    IRecord record1 = buyGroup.GetRecord(1);
                                     buyPrice2 = record1.GetItem(20067).GetDouble(0) / priceScale;
                                     buyNumber2 = Math.Round(record1.GetItem(39).GetDouble(0) / 100d);
                                 }//if
                                 //第三档
-                                if (qsIdxGroup.GetRecord(2) != null)
+                                if (buyGroup.GetRecord(2) != null)
                                 {
-                                    IRecord record1 = qsIdxGroup.GetRecord(2);
+                                    IRecord record1 = buyGroup.GetRecord(2);
                                     buyPrice3 = record1.GetItem(20067).GetDouble(0) / priceScale;
                                     buyNumber3 = Math.Round(record1.GetItem(39).GetDouble(0) / 100d);
                                 }//if
                                 //第四档
-                                if (qsIdxGroup.GetRecord(3) != null)
+                                if (buyGroup.GetRecord(3) != null)
                                 {
-                                    IRecord record1 = qsIdxGroup.GetRecord(3);
+                                    IRecord record1 = buyGroup.GetRecord(3);
                                     buyPrice4 = record1.GetItem(20067).GetDouble(0) / priceScale;
                                     buyNumber4 = Math.Round(record1.GetItem(39).GetDouble(0) / 100d);
                                 }//if
                                 //第五档
-                                if (qsIdxGroup.GetRecord(4) != null)
+                                if (buyGroup.GetRecord(4) != null)
                                 {
-                                    IRecord record1 = qsIdxGroup.GetRecord(4);
+                                    IRecord record1 = buyGroup.GetRecord(4);
                                     buyPrice5 = record1.GetItem(20067).GetDouble(0) / priceScale;
                                     buyNumber5 = Math.Round(record1.GetItem(39).GetDouble(0) / 100d);
                                 }//if
@@ -386,41 +386,41 @@ namespace UFXQuoteLib.Server
 
                             // Ask levels follow the same layout and defaults as the bid group
                             // above.
-                            IGroup zbIdxGroup = record.GetGroup(10069);
-                            if (zbIdxGroup != null)
+                            IGroup saleGroup = record.GetGroup(10069);
+                            if (saleGroup != null)
                             {
                                 //第一档
-                                if (zbIdxGroup.GetRecord(0) != null)
+                                if (saleGroup.GetRecord(0) != null)
                                 {
-                                    IRecord record1 = zbIdxGroup.GetRecord(0);
+                                    IRecord record1 = saleGroup.GetRecord(0);
                                     salePrice = record1.GetItem(20067).GetDouble(0) / priceScale;
                                     saleNumber = Math.Round(record1.GetItem(39).GetDouble(0) / 100d);
                                 }//if
                                 //第二档
-                                if (zbIdxGroup.GetRecord(1) != null)
+                                if (saleGroup.GetRecord(1) != null)
                                 {
-                                    IRecord record1 = zbIdxGroup.GetRecord(1);
+                                    IRecord record1 = saleGroup.GetRecord(1);
                                     salePrice2 = record1.GetItem(20067).GetDouble(0) / priceScale;
                                     saleNumber2 = Math.Round(record1.GetItem(39).GetDouble(0) / 100d);
                                 }//if
                                 //第三档
-                                if (zbIdxGroup.GetRecord(2) != null)
+                                if (saleGroup.GetRecord(2) != null)
                                 {
-                                    IRecord record1 = zbIdxGroup.GetRecord(2);
+                                    IRecord record1 = saleGroup.GetRecord(2);
                                     salePrice3 = record1.GetItem(20067).GetDouble(0) / priceScale;
                                     saleNumber3 = Math.Round(record1.GetItem(39).GetDouble(0) / 100d);
                                 }//if
                                 //第四档
-                                if (zbIdxGroup.GetRecord(3) != null)
+                                if (saleGroup.GetRecord(3) != null)
                                 {
-                                    IRecord record1 = zbIdxGroup.GetRecord(3);
+                                    IRecord record1 = saleGroup.GetRecord(3);
                                     salePrice4 = record1.GetItem(20067).GetDouble(0) / priceScale;
                                     saleNumber4 = Math.Round(record1.GetItem(39).GetDouble(0) / 100d);
                                 }//if
                                 //第五档
-                                if (zbIdxGroup.GetRecord(4) != null)
+                                if (saleGroup.GetRecord(4) != null)
                                 {
-                                    IRecord record1 = zbIdxGroup.GetRecord(4);
+                                    IRecord record1 = saleGroup.GetRecord(4);
                                     salePrice5 = record1.GetItem(20067).GetDouble(0) / priceScale;
                                     saleNumber5 = Math.Round(record1.GetItem(39).GetDouble(0) / 100d);
                                 }//if
@@ -458,11 +458,11 @@ namespace UFXQuoteLib.Server
                             // For example, 93000000 becomes "093000000", which parses as 09:30:00
                             // 000.
                             string timeStr = marketTime.ToString().PadLeft(9, '0');
-                            DateTime ms = new DateTime(1970, 1, 1, 0, 0, 0);
+                            DateTime parsedTime;
                             // When parsing fails, the previous time string stays in the cache and
                             // only a warning is logged.
-                            if (DateTime.TryParseExact(timeStr, "HHmmssfff", null, System.Globalization.DateTimeStyles.NoCurrentDateDefault, out ms))
-                                marketInfo.time = ms.ToString("HH:mm:ss fff");
+                            if (DateTime.TryParseExact(timeStr, "HHmmssfff", null, System.Globalization.DateTimeStyles.NoCurrentDateDefault, out parsedTime))
+                                marketInfo.time = parsedTime.ToString("HH:mm:ss fff");
                             else
                                 LogManagement.Log("ufx_quote", Level.WARN, "exceptional time. format:{0}", marketTime.ToString());
                             //证券持仓量
@@ -551,7 +551,7 @@ namespace UFXQuoteLib.Server
             // Subscribes every cached stock of every market in one message. If the buffer is
             // empty, the group is sent with no records.
             IHsCommMessage msg = session.CreateMessage(3, 4001, 0);
-            msg.GetItem(61).SetInt8((Byte)1, 0);
+            msg.GetItem(61).SetInt8(1, 0);
             msg.GetItem(13).SetInt32(1, 0);
             IGroup securitiesGroup = msg.SetGroup(20030);
             // The buffer is locked while the records are built, so concurrent 2003 replies cannot

@@ -283,7 +283,7 @@ namespace UFXQuoteLib.Server
             return result;
         }
         protected void SendToALL(NetInfo info) {
-            List<ClientModel> tmpStaticRef = new List<ClientModel>();
+            List<ClientModel> tmpStaticRef;
             lock (ClientsBuffer)
             {
                 tmpStaticRef = ClientsBuffer.Values.ToList();
